@@ -22,6 +22,8 @@ namespace EPiServer.Cms.WelcomeIntegration.Core.Internal
 
         void Delete(IEnumerable<Guid> contentGuids);
 
+        IEnumerable<SoftLink> GetDamSoftLinks(ContentReference contentReference);
+
         IReadOnlyDictionary<Guid, IReadOnlyList<ContentReference>> DeleteByAssetId(Guid assetId, Action<IReadOnlyDictionary<Guid, IReadOnlyList<ContentReference>>> onDeleted = null);
     }
 }

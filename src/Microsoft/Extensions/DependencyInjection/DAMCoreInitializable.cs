@@ -10,7 +10,6 @@ using EPiServer.Core;
 using EPiServer.DataAbstraction;
 using EPiServer.Framework;
 using EPiServer.Framework.Initialization;
-using EPiServer.Framework.Serialization;
 using EPiServer.ServiceLocation;
 
 namespace Microsoft.Extensions.DependencyInjection
@@ -31,23 +30,23 @@ namespace Microsoft.Extensions.DependencyInjection
 
             // TryAdd leaves any resolver registered earlier in place.
             context.Services.TryAdd<IDAMAssetIdentityResolver>(sp =>
-                    new DAMAssetIdentityResolver(sp.GetInstance<IdentityMappingService>(),
-                        sp.GetInstance<IObjectSerializer>()),
+                    new DAMAssetIdentityResolver(sp.GetInstance<IdentityMappingService>()),
                 ServiceInstanceScope.Singleton);
 
             // As a singleton, the instance stopped in Uninitialize is the same one started in
             // Initialize.
             context.Services.AddSingleton<DAMOutgoingUrlRewriter>();
+            context.Services.AddHttpClient<DAMContentProvider>();
         }
 
         public void Initialize(InitializationEngine context)
         {
-            context.Locate.Advanced.GetInstance<DAMOutgoingUrlRewriter>().Start();
+            context.Locate.Advanced.GetInstance<DAMOutgoingUrlRewriter>().StartAsync(CancellationToken.None).GetAwaiter().GetResult();
         }
 
         public void Uninitialize(InitializationEngine context)
         {
-            context.Locate.Advanced.GetInstance<DAMOutgoingUrlRewriter>().Stop();
+            context.Locate.Advanced.GetInstance<DAMOutgoingUrlRewriter>().StopAsync(CancellationToken.None).GetAwaiter().GetResult();
         }
     }
 }

@@ -37,6 +37,7 @@ public static class DAMCoreServiceCollectionExtensions
         // rewriter is hosted once however often this runs.
         services.TryAddEnumerable(ServiceDescriptor.Singleton<IHostedService, DAMOutgoingUrlRewriter>());
         services.TryAddSingleton<IDAMAssetService, DamAssetService>();
+        services.AddHttpClient<DAMContentProvider>();
         return services;
     }
 }
