@@ -81,7 +81,11 @@ public class ContentOptions
 public interface IContentLoader
 {
     T Get<T>(ContentReference contentLink) where T : IContent;
+
+    bool TryGet<T>(ContentReference contentLink, out T content) where T : IContent;
 }
+
+public class ContentNotFoundException(ContentReference contentLink) : Exception($"Content {contentLink} was not found.");
 
 public interface IContentCacheRemover
 {
@@ -98,6 +102,15 @@ public class ContentLoader(IServiceProvider services, IOptions<ContentOptions> o
     private readonly Dictionary<ContentReference, IContent> _cache = new();
 
     public T Get<T>(ContentReference contentLink) where T : IContent
+        => (T)(Load(contentLink) ?? throw new ContentNotFoundException(contentLink));
+
+    public bool TryGet<T>(ContentReference contentLink, out T content) where T : IContent
+    {
+        content = Load(contentLink) is T found ? found : default;
+        return content is not null;
+    }
+
+    private IContent Load(ContentReference contentLink)
     {
         if (!_cache.TryGetValue(contentLink, out var content))
         {
@@ -108,7 +121,7 @@ public class ContentLoader(IServiceProvider services, IOptions<ContentOptions> o
             }
         }
 
-        return (T)content;
+        return content;
     }
 
     public void Remove(ContentReference contentLink) => _cache.Remove(contentLink);

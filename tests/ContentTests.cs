@@ -54,7 +54,7 @@ public class ContentTests
         var loader = host.Get<IContentLoader>();
 
         Assert.Throws<InvalidOperationException>(() => loader.Get<IContent>(host.Map("http://library.test/bare.jpg").ContentLink));
-        Assert.Null(loader.Get<IContent>(new ContentReference(999, "dam")));
+        Assert.False(loader.TryGet<IContent>(new ContentReference(999, "dam"), out _));
     }
 
     [Fact]
@@ -107,6 +107,9 @@ public class ContentTests
 
         Assert.Equal(url, resolver.GetUrl(asset));
         Assert.Equal("/link/1000/", resolver.GetUrl(new ContentReference(1000)));
+        var gone = host.Map("http://library.test/files/gone.jpg", new DAMMetadata(Type: DAMAssetType.Image)).ContentLink;
+        host.Get<IDAMAssetService>().Delete(gone);
+        Assert.Equal($"/link/{gone}/", resolver.GetUrl(gone));
         host.Dispose();
         Assert.Equal($"/link/{asset}/", resolver.GetUrl(asset));
     }

@@ -25,6 +25,7 @@ public class IdentityTests
         Assert.Equal(("Photo", DAMAssetType.Image), (identity.Metadata.Title, identity.Metadata.Type));
         Assert.Equal((identity.ContentGuid, identity.ContentLink), (again.ContentGuid, again.ContentLink));
         Assert.Single(host.Get<IdentityMappingService>().List("dam"));
+        Assert.Equal("Photo", host.Get<IDAMAssetIdentityResolver>().Get(new Uri(Url)).Metadata.Title);
         Assert.Null(host.Get<IDAMAssetIdentityResolver>().Get(new Uri("http://library.test/other.jpg"), null, false));
     }
 

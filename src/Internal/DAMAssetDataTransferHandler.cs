@@ -5,7 +5,7 @@
  * then resolves each guid and serializes it as DAMAssetIdentityExportData inside an "objects"
  * element. Read takes the same XML on import and either reuses an identity that already exists for
  * the asset URL or creates a mapping under the imported content guid and saves its metadata. The
- * event subscriptions last from construction until Write finishes.
+ * event subscriptions last from construction until Read starts or Write finishes.
  */
 using EPiServer.Core.Transfer;
 using EPiServer.DataAbstraction;
@@ -56,6 +56,8 @@ namespace EPiServer.Cms.WelcomeIntegration.Core.Internal
 
         public override void Read(Stream reader)
         {
+            // An importing handler never writes, so it stops listening to exports here.
+            UnSubscribeDataExportEvents();
             using (var xmlReader = new XmlTextReader(reader))
             {
                 xmlReader.DtdProcessing = DtdProcessing.Prohibit;
@@ -154,9 +156,9 @@ namespace EPiServer.Cms.WelcomeIntegration.Core.Internal
             }
             catch (Exception ex)
             {
-                // A failure is reported both to the transfer log and to the application log; the
-                // export itself is not failed by this handler.
-                TransferContentContext.Log.Warning(ex.Message);
+                // A failure is reported to the transfer log, when there is a transfer context, and to
+                // the application log; the export itself is not failed by this handler.
+                TransferContentContext?.Log.Warning(ex.Message);
                 Logger.Error(ex.Message, ex);
             }
             finally

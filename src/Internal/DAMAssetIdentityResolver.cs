@@ -36,8 +36,8 @@ internal class DAMAssetIdentityResolver : IDAMAssetIdentityResolver
         if (identity != null)
         {
             // Raw JSON strings are compared ignoring case, so any textual difference triggers a
-            // merge and save. When nothing is stored yet, MergeMetadata returns the incoming
-            // string, which may be null, and that string is saved.
+            // merge and save. When no trackings are stored, MergeMetadata returns the incoming
+            // string, or the stored one when the incoming string is null or blank.
             if (identity.Metadata == null || !identity.Metadata.Equals(dAMMetadata, StringComparison.OrdinalIgnoreCase))
             {
                 string mergedMedata = this.MergeMetadata(identity, dAMMetadata);

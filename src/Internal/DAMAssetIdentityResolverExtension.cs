@@ -80,11 +80,11 @@ public static class DAMAssetIdentityResolverExtension
             metadata = JsonSerializer.Deserialize<DAMMetadata>(mappedIdentity.Metadata);
         }
 
-        // With nothing stored, or no trackings stored, the incoming string is returned as is, even
-        // when it is null or blank.
+        // With nothing stored, or no trackings stored, the incoming string is returned as is; a
+        // null or blank one returns the stored string, which is then kept.
         if (metadata == null || metadata.Trackings == null || !metadata.Trackings.Any())
         {
-            return mergingMetadata;
+            return string.IsNullOrWhiteSpace(mergingMetadata) ? mappedIdentity?.Metadata : mergingMetadata;
         }
 
         DAMMetadata newMetadata = null;

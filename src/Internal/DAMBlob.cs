@@ -43,9 +43,14 @@ namespace EPiServer.Cms.WelcomeIntegration.Core.Internal
         {
             var request = new HttpRequestMessage(HttpMethod.Get, _externalUrl);
             // ResponseHeadersRead returns as soon as headers arrive, so the stream reads the body
-            // from the network instead of a buffer; non-success statuses throw
-            // HttpRequestException.
+            // from the network instead of a buffer; non-success statuses release the response and
+            // throw HttpRequestException.
             var response = _client.Send(request, HttpCompletionOption.ResponseHeadersRead);
+            if (!response.IsSuccessStatusCode)
+            {
+                response.Dispose();
+            }
+
             response.EnsureSuccessStatusCode();
             return response.Content.ReadAsStream();
         }
@@ -56,6 +61,11 @@ namespace EPiServer.Cms.WelcomeIntegration.Core.Internal
         {
             var request = new HttpRequestMessage(HttpMethod.Get, _externalUrl);
             var response = await _client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
+            if (!response.IsSuccessStatusCode)
+            {
+                response.Dispose();
+            }
+
             response.EnsureSuccessStatusCode();
             var contentStream = await response.Content.ReadAsStreamAsync();
 

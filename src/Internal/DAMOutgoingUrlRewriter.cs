@@ -1,8 +1,8 @@
 /*
  * Makes links to DAM content point straight at the asset library. While the hosted service runs,
  * it handles every URL generation event. For content from the DAM provider, it loads the item and
- * replaces the generated URL with its DAMUrl. Other content, and DAM content without a URL, keeps
- * the normal URL.
+ * replaces the generated URL with its DAMUrl. Other content, and DAM content that is not found or
+ * has no URL, keeps the normal URL.
  */
 using EPiServer.Core;
 using EPiServer.Core.Routing;
@@ -62,9 +62,9 @@ namespace EPiServer.Cms.WelcomeIntegration.Core.Internal
                 return;
             }
 
-            // Each generated DAM link loads its item; content that is not an IDAMAsset, or has a
-            // null DAMUrl, is left unchanged.
-            if ((_contentLoader.Get<IContent>(e.Context.ContentLink) as IDAMAsset)?.DAMUrl is not { } damUrl)
+            // Each generated DAM link loads its item; content that is not found, is not an
+            // IDAMAsset, or has a null DAMUrl, is left unchanged.
+            if (!_contentLoader.TryGet<IContent>(e.Context.ContentLink, out var content) || (content as IDAMAsset)?.DAMUrl is not { } damUrl)
             {
                 return;
             }
