@@ -11,7 +11,7 @@ namespace EPiServer.Cms.WelcomeIntegration.Core.Internal;
 [ContentType(DisplayName = "Asset from DAM",
     GUID = ContentTypeGuid, Description = "Used by the DAM integration, cannot be edited", AvailableInEditMode = false)]
 [AdministrationSettings(Visible = false)]
-[MediaDescriptor(ExtensionString = "dam")]
+[MediaDescriptor(ExtensionString = DAMContentProvider.DAMProviderKey)]
 public class DAMAsset : MediaData, IDAMAsset
 {
     public const string ContentTypeGuid = "3b5b0f7c-2627-41ac-b89d-70a12f01a4ec";

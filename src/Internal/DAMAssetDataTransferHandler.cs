@@ -223,14 +223,14 @@ namespace EPiServer.Cms.WelcomeIntegration.Core.Internal
             }
 
             // handle dam sources.
-            var damSources = ((IContentTransferContext)transferContext).ImplicitContents.Where(exprtSource => exprtSource.ContentLink.IsExternalProvider && exprtSource.ContentLink.ProviderName == "dam").ToList();
+            var damSources = ((IContentTransferContext)transferContext).ImplicitContents.Where(exprtSource => exprtSource.ContentLink.IsExternalProvider && exprtSource.ContentLink.ProviderName == DAMContentProvider.DAMProviderKey).ToList();
 
             // Only when asset items are present is the queue rebuilt: it is emptied and the other
             // items are put back in their earlier order, which leaves the asset items out of the
             // regular content export.
             if (damSources.Any())
             {
-                var restOfTheSources = ((IContentTransferContext)transferContext).ImplicitContents.Where(exprtSource => !exprtSource.ContentLink.IsExternalProvider || exprtSource.ContentLink.ProviderName != "dam").ToList();
+                var restOfTheSources = ((IContentTransferContext)transferContext).ImplicitContents.Where(exprtSource => !exprtSource.ContentLink.IsExternalProvider || exprtSource.ContentLink.ProviderName != DAMContentProvider.DAMProviderKey).ToList();
                 ((IContentTransferContext)transferContext).ImplicitContents.Clear();
 
                 // put back restOfTheSources to the queue.

@@ -37,7 +37,7 @@ public static class DAMAssetIdentityResolverExtension
     /// </summary>
     public static Uri ToMappedIdentityUrl(this IDAMAssetIdentityResolver damAssetIdentityResolver, string damAssetUri)
     {
-        return MappedIdentity.ConstructExternalIdentifier("dam",
+        return MappedIdentity.ConstructExternalIdentifier(DAMContentProvider.DAMProviderKey,
             WebUtility.UrlEncode(damAssetUri));
     }
 

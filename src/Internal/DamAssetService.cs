@@ -57,11 +57,10 @@ namespace EPiServer.Cms.WelcomeIntegration.Core.Internal
         /// <inheritdoc />
         public IEnumerable<SoftLink> GetDamSoftLinks(ContentReference contentReference)
         {
-            // The provider name comparison is case-sensitive against the literal "dam", the same
-            // value as DAMContentProvider.DAMProviderKey; a null from Load flows through as null,
-            // not as an empty sequence.
+            // The provider name comparison against DAMContentProvider.DAMProviderKey is
+            // case-sensitive; a null from Load flows through as null, not as an empty sequence.
             var links = _contentSoftLinkRepository.Load(contentReference);
-            return links?.Where(p => p.ReferencedContentLink.ProviderName == "dam");
+            return links?.Where(p => p.ReferencedContentLink.ProviderName == DAMContentProvider.DAMProviderKey);
         }
 
         /// <inheritdoc />

@@ -22,9 +22,9 @@ namespace Microsoft.Extensions.DependencyInjection
             context.Services.Configure<ContentOptions>(o =>
             {
                 // The key check keeps an existing "dam" provider from being added a second time.
-                if (!o.Providers.ContainsKey("dam".ToLower(CultureInfo.InvariantCulture)))
+                if (!o.Providers.ContainsKey(DAMContentProvider.DAMProviderKey.ToLower(CultureInfo.InvariantCulture)))
                 {
-                    o.AddProvider<DAMContentProvider>("dam".ToLower(CultureInfo.InvariantCulture), c => { });
+                    o.AddProvider<DAMContentProvider>(DAMContentProvider.DAMProviderKey.ToLower(CultureInfo.InvariantCulture), c => { });
                 }
             });
 

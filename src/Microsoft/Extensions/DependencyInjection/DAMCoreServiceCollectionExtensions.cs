@@ -20,14 +20,11 @@ public static class DAMCoreServiceCollectionExtensions
     {
         services.Configure<ContentOptions>(o =>
         {
-            const string virtualPathProviderKey = "dam";
-            const string lowerCaseProviderKey = "dam";
-
             // Checking for the key first keeps a repeated call from adding a second provider under
             // "dam".
-            if (!o.Providers.ContainsKey(virtualPathProviderKey.ToLower(CultureInfo.InvariantCulture)))
+            if (!o.Providers.ContainsKey(DAMContentProvider.DAMProviderKey.ToLower(CultureInfo.InvariantCulture)))
             {
-                o.AddProvider<DAMContentProvider>(lowerCaseProviderKey.ToLower(CultureInfo.InvariantCulture),
+                o.AddProvider<DAMContentProvider>(DAMContentProvider.DAMProviderKey.ToLower(CultureInfo.InvariantCulture),
                     _ => { });
             }
         });
