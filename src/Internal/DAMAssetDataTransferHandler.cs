@@ -36,7 +36,7 @@ namespace EPiServer.Cms.WelcomeIntegration.Core.Internal
 
         private static IPermanentLinkMapper _permanentLinkMapper;
         private IdentityMappingService _identityMappingService;
-        private IDAMAssetIdentityResolver _iDAMAssetIdentityResolver;
+        private IDAMAssetIdentityResolver _identityResolver;
         private readonly IDataExportEvents _dataExportEvents;
         private static readonly ILogger Logger = LogManager.GetLogger(typeof(DAMAssetDataTransferHandler));
 
@@ -74,23 +74,23 @@ namespace EPiServer.Cms.WelcomeIntegration.Core.Internal
                             return;
                         }
 
-                        var serializerObj = new XmlSerializer(typeof(DAMAssetIdentityExportData));
-                        var realObj = serializerObj.Deserialize(xmlReader) as DAMAssetIdentityExportData;
+                        var serializer = new XmlSerializer(typeof(DAMAssetIdentityExportData));
+                        var exportData = serializer.Deserialize(xmlReader) as DAMAssetIdentityExportData;
 
                         // Entries without an asset URL are skipped, including ones written from a
                         // null identity, where every field is null.
-                        if (!(realObj?.DAMAssetUri is null))
+                        if (exportData?.DAMAssetUri is not null)
                         {
-                            if (!Guid.TryParse(realObj.ContentGuid, out var contentGuid))
+                            if (!Guid.TryParse(exportData.ContentGuid, out var contentGuid))
                             {
-                                throw new ArgumentException(nameof(realObj.ContentGuid));
+                                throw new ArgumentException(nameof(exportData.ContentGuid));
                             }
 
                             // A mapping that already exists for the imported guid is left
                             // untouched, so importing the same package twice changes nothing.
                             if (_identityMappingService.Get(contentGuid) is null)
                             {
-                                var mappedUrl = this.IDAMAssetIdentityResolver.ToMappedIdentityUrl(realObj.DAMAssetUri);
+                                var mappedUrl = this.IdentityResolver.ToMappedIdentityUrl(exportData.DAMAssetUri);
                                 var mappedIdentity = _identityMappingService.Get(mappedUrl);
 
                                 // When the asset URL is already mapped to other content, the
@@ -108,10 +108,10 @@ namespace EPiServer.Cms.WelcomeIntegration.Core.Internal
                                 _identityMappingService.MapContent(mappedUrl, contentGuid);
 
                                 DAMMetadata metadata = null;
-                                if (realObj.Metadata is not null)
+                                if (exportData.Metadata is not null)
                                 {
-                                    metadata = new DAMMetadata(realObj.Metadata.Title,
-                                    (DAMAssetType)realObj.Metadata.Type, null, null);
+                                    metadata = new DAMMetadata(exportData.Metadata.Title,
+                                    (DAMAssetType)exportData.Metadata.Type, null, null);
                                 }
 
                                 // The stored metadata is JSON, or an empty string when the package
@@ -132,14 +132,14 @@ namespace EPiServer.Cms.WelcomeIntegration.Core.Internal
                 {
                     xmlWriter.WriteStartElement("objects");
 
-                    XmlSerializer serializerObj = new XmlSerializer(typeof(DAMAssetIdentityExportData));
+                    XmlSerializer serializer = new XmlSerializer(typeof(DAMAssetIdentityExportData));
                     // Guids the resolver no longer knows are dropped without a log entry.
                     foreach (var guid in DAMAssetExportedGuids)
                     {
-                        var asset = this.IDAMAssetIdentityResolver.Get(guid);
+                        var asset = this.IdentityResolver.Get(guid);
                         if (asset is not null)
                         {
-                            var realObj = (DAMAssetIdentityExportData)asset;
+                            var exportData = (DAMAssetIdentityExportData)asset;
                             if (TransferContentContext is not null)
                             {
                                 // The asset keeps its guid on export: each guid is mapped to
@@ -147,7 +147,7 @@ namespace EPiServer.Cms.WelcomeIntegration.Core.Internal
                                 TransferContentContext.LinkGuidMap[asset.ContentGuid] = asset.ContentGuid;
                             }
 
-                            serializerObj.Serialize(xmlWriter, realObj);
+                            serializer.Serialize(xmlWriter, exportData);
                         }
                     }
 
@@ -193,10 +193,10 @@ namespace EPiServer.Cms.WelcomeIntegration.Core.Internal
             set => _identityMappingService = value;
         }
 
-        internal IDAMAssetIdentityResolver IDAMAssetIdentityResolver
+        internal IDAMAssetIdentityResolver IdentityResolver
         {
-            get => _iDAMAssetIdentityResolver ??= ServiceLocator.Current.GetInstance<IDAMAssetIdentityResolver>();
-            set => _iDAMAssetIdentityResolver = value;
+            get => _identityResolver ??= ServiceLocator.Current.GetInstance<IDAMAssetIdentityResolver>();
+            set => _identityResolver = value;
         }
 
         internal ITransferContext TransferContext { get; set; }
@@ -223,14 +223,14 @@ namespace EPiServer.Cms.WelcomeIntegration.Core.Internal
             }
 
             // handle dam sources.
-            var damSources = ((IContentTransferContext)transferContext).ImplicitContents.Where(exprtSource => exprtSource.ContentLink.IsExternalProvider && exprtSource.ContentLink.ProviderName == DAMContentProvider.DAMProviderKey).ToList();
+            var damSources = ((IContentTransferContext)transferContext).ImplicitContents.Where(exportSource => exportSource.ContentLink.IsExternalProvider && exportSource.ContentLink.ProviderName == DAMContentProvider.DAMProviderKey).ToList();
 
             // Only when asset items are present is the queue rebuilt: it is emptied and the other
             // items are put back in their earlier order, which leaves the asset items out of the
             // regular content export.
             if (damSources.Any())
             {
-                var restOfTheSources = ((IContentTransferContext)transferContext).ImplicitContents.Where(exprtSource => !exprtSource.ContentLink.IsExternalProvider || exprtSource.ContentLink.ProviderName != DAMContentProvider.DAMProviderKey).ToList();
+                var restOfTheSources = ((IContentTransferContext)transferContext).ImplicitContents.Where(exportSource => !exportSource.ContentLink.IsExternalProvider || exportSource.ContentLink.ProviderName != DAMContentProvider.DAMProviderKey).ToList();
                 ((IContentTransferContext)transferContext).ImplicitContents.Clear();
 
                 // put back restOfTheSources to the queue.
@@ -246,7 +246,7 @@ namespace EPiServer.Cms.WelcomeIntegration.Core.Internal
                     {
                         // The permanent link lookup turns each asset reference into its guid;
                         // references it cannot resolve give no guid and are not exported.
-                        var assetGuid = _permanentLinkMapper?.Find(source?.ContentLink)?.Guid;
+                        var assetGuid = _permanentLinkMapper?.Find(source.ContentLink)?.Guid;
 
                         if (assetGuid.HasValue)
                         {

@@ -40,9 +40,9 @@ internal class DAMAssetIdentityResolver : IDAMAssetIdentityResolver
             // string, or the stored one when the incoming string is null or blank.
             if (identity.Metadata == null || !identity.Metadata.Equals(dAMMetadata, StringComparison.OrdinalIgnoreCase))
             {
-                string mergedMedata = this.MergeMetadata(identity, dAMMetadata);
-                MappedIdentity newidentity = _identityMappingService.SaveMetadata(identity.ContentGuid, mergedMedata);
-                return this.Map(newidentity);
+                string mergedMetadata = this.MergeMetadata(identity, dAMMetadata);
+                MappedIdentity newIdentity = _identityMappingService.SaveMetadata(identity.ContentGuid, mergedMetadata);
+                return this.Map(newIdentity);
             }
 
             return this.Map(identity);
